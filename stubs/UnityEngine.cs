@@ -52,6 +52,8 @@ namespace UnityEngine
         bool active = true;
 
         public GameObject(string name) { this.name = name; AddComponent<Transform>(); }
+        // For copies, which bring their own Transform.
+        GameObject() { }
 
         public Transform transform { get { return (Transform)components[0]; } }
         bool activeInHierarchy { get { return active && (!transform.parent || transform.parent.gameObject.activeInHierarchy); } }
@@ -85,8 +87,7 @@ namespace UnityEngine
 
         internal GameObject CopyTree()
         {
-            GameObject copy = new GameObject(name) {active = active};
-            copy.components.Clear();
+            GameObject copy = new GameObject {name = name, active = active};
             foreach (Component component in components)
             {
                 Component clone = (Component)component.CopyMembers();

@@ -23,16 +23,16 @@ public class PluginTests
 
     static ItemDrop.ItemData Data(List<GameObject> items, string name) { return items.Find(x => x.name == name).GetComponent<ItemDrop>().m_itemData; }
 
-    static string Names(IEnumerable<object> values) { return string.Join(" ", values.Select(x => x is Piece.Requirement need ? need.m_resItem.name : ((Transform)x).name)); }
+    static string Names(IEnumerable<Object> values) { return string.Join(" ", values.Select(x => x.name)); }
 
     [Fact]
     public void LoadBindsTheSettingAndPatches()
     {
         Assert.Equal(1.25f, Load().SwingSpeed.Value);
-        Directory.CreateDirectory("BepInEx/config");
-        File.WriteAllText("BepInEx/config/" + Plugin.Id + ".cfg", "[Combat]\n# faster\nAttackSpeed = 1.5\n");
+        string path = Directory.CreateDirectory("BepInEx/config").FullName + "/" + Plugin.Id + ".cfg";
+        File.WriteAllText(path, "[Combat]\n# faster\nAttackSpeed = 1.5\n");
         try { Assert.Equal(1.5f, Load().SwingSpeed.Value); }
-        finally { File.Delete("BepInEx/config/" + Plugin.Id + ".cfg"); }
+        finally { File.Delete(path); }
         Assert.Equal(new[] {Plugin.Id}, Harmony.GetPatchInfo(AccessTools.Method(typeof(ObjectDB), "Awake")).Owners);
     }
 
@@ -45,14 +45,15 @@ public class PluginTests
         Transform mesh = prefabs[0].transform.Find("attach").Find("model");
         for (int i = 0; i < 4; i++)
         {
-            ItemDrop.ItemData.SharedData data = Data(db.m_items, Plugin.Names[i]).m_shared, source = Data(prefabs, Plugin.Sources[i]).m_shared;
+            ItemDrop.ItemData single = Data(db.m_items, Plugin.Names[i]);
+            ItemDrop.ItemData.SharedData data = single.m_shared, source = Data(prefabs, Plugin.Sources[i]).m_shared;
             Assert.Equal(("OneHandedWeapon OneHanded OneHandedWeapon OneHanded_swing", Plugin.Titles[i], "TwoHandedWeapon TwoHandedAxe_swing"),
                 (data.m_itemType + " " + data.m_animationState + " " + data.m_attachOverride + " " + data.m_attack.m_attackAnimation, data.m_name, source.m_itemType + " " + source.m_attack.m_attackAnimation));
-            Transform item = Data(db.m_items, Plugin.Names[i]).m_dropPrefab.transform, model = item.Find("attach").Find("BerserkirModel");
-            Assert.Equal("attach: BerserkirModel equiped", Names(item.Cast<object>()) + ": " + Names(item.Find("attach").Cast<object>()));
+            Transform item = single.m_dropPrefab.transform, model = item.Find("attach").Find("BerserkirModel");
+            Assert.Equal("attach: BerserkirModel equiped", Names(item.Cast<Transform>()) + ": " + Names(item.Find("attach").Cast<Transform>()));
             Assert.Equal(mesh.localPosition + " " + mesh.localRotation, model.localPosition + " " + model.localRotation);
-            Assert.Equal(i == 0 ? "BlackMetal" : "SB_AxeBerserkir BlackMetal", Names(db.m_recipes.Find(x => x.name == "Recipe_" + Plugin.Names[i]).m_resources));
-            Assert.Equal(i == 0 ? "BlackMetal" : "AxeBerzerkr BlackMetal", Names(db.m_recipes.Find(x => x.name == "Recipe_" + Plugin.Sources[i]).m_resources));
+            Assert.Equal(i == 0 ? "BlackMetal" : "SB_AxeBerserkir BlackMetal", Names(db.m_recipes.Find(x => x.name == "Recipe_" + Plugin.Names[i]).m_resources.Select(x => x.m_resItem)));
+            Assert.Equal(i == 0 ? "BlackMetal" : "AxeBerzerkr BlackMetal", Names(db.m_recipes.Find(x => x.name == "Recipe_" + Plugin.Sources[i]).m_resources.Select(x => x.m_resItem)));
         }
     }
 
