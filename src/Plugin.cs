@@ -101,7 +101,7 @@ namespace SingleBerserkir
             root.SetActive(false);
             DontDestroyOnLoad(root);
             new Harmony(Id).PatchAll();
-            Logger.LogInfo("Single Berserkir 0.1.1 loaded.");
+            Logger.LogInfo("Single Berserkir " + Version + " loaded.");
         }
 
         internal static T Copy<T>(T value) where T:class { return (T)CloneObject.Invoke(value, null); }
