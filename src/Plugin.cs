@@ -125,10 +125,7 @@ namespace SingleBerserkir
 
                 // Preserve runtime variant type/values, but expose an honest shield-free weapon.
                 data.m_name = Titles[index];
-                // Read after m_shared was replaced by the copy, so this is still the source
-                // description.
-                data.m_description = drop.m_itemData.m_shared.m_description +
-                    "\nForged for a single hand. Leaves your other hand free for a shield.";
+                data.m_description += "\nForged for a single hand. Leaves your other hand free for a shield.";
                 data.m_itemType = template.m_itemType;
                 data.m_animationState = template.m_animationState;
                 data.m_attachOverride = template.m_attachOverride;
