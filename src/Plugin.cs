@@ -163,13 +163,13 @@ namespace SingleBerserkir
 
             Transform holder = new GameObject("single_attach").transform;
             holder.SetParent(item.transform, false);
-            GameObject root = Instantiate(model.gameObject, holder, false);
-            root.name = "BerserkirModel";
+            GameObject copy = Instantiate(model.gameObject, holder, false);
+            copy.name = "BerserkirModel";
             // Places the Berserkir mesh where the standard axe's mesh sits relative to its own
             // attach point, so the one-handed grip and animations line up with the new model.
-            root.transform.localPosition = shared.InverseTransformPoint(native.transform.position);
-            root.transform.localRotation = Quaternion.Inverse(shared.rotation) * native.transform.rotation;
-            root.transform.localScale = native.transform.localScale;
+            copy.transform.localPosition = shared.InverseTransformPoint(native.transform.position);
+            copy.transform.localRotation = Quaternion.Inverse(shared.rotation) * native.transform.rotation;
+            copy.transform.localScale = native.transform.localScale;
 
             // Non-mesh children (effects, lights) are re-expressed relative to the original mesh,
             // then parented under the moved copy so they keep the same offset to the blade.
@@ -178,7 +178,7 @@ namespace SingleBerserkir
                 {
                     Vector3 position = model.transform.InverseTransformPoint(part.position);
                     Quaternion rotation = Quaternion.Inverse(model.transform.rotation) * part.rotation;
-                    GameObject puppet = Instantiate(part.gameObject, root.transform, false);
+                    GameObject puppet = Instantiate(part.gameObject, copy.transform, false);
                     puppet.transform.localPosition = position;
                     puppet.transform.localRotation = rotation;
                 }
