@@ -155,9 +155,9 @@ namespace SingleBerserkir
         static void BuildVisual(GameObject item, GameObject axe)
         {
             Transform source = item.transform.Find("attach"),
-                shared = axe.transform.Find("attach");
+                standard = axe.transform.Find("attach");
             MeshFilter model = source ? source.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault() : null;
-            MeshFilter native = shared ? shared.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault() : null;
+            MeshFilter native = standard ? standard.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault() : null;
             if (!model || !native || !model.sharedMesh)
                 throw new InvalidOperationException("Native axe visual layout changed.");
 
@@ -167,8 +167,8 @@ namespace SingleBerserkir
             copy.name = "BerserkirModel";
             // Places the Berserkir mesh where the standard axe's mesh sits relative to its own
             // attach point, so the one-handed grip and animations line up with the new model.
-            copy.transform.localPosition = shared.InverseTransformPoint(native.transform.position);
-            copy.transform.localRotation = Quaternion.Inverse(shared.rotation) * native.transform.rotation;
+            copy.transform.localPosition = standard.InverseTransformPoint(native.transform.position);
+            copy.transform.localRotation = Quaternion.Inverse(standard.rotation) * native.transform.rotation;
             copy.transform.localScale = native.transform.localScale;
 
             // Non-mesh children (effects, lights) are re-expressed relative to the original mesh,
@@ -183,7 +183,7 @@ namespace SingleBerserkir
                     puppet.transform.localRotation = rotation;
                 }
 
-            Transform equipped = shared.GetComponentsInChildren<Transform>(true)
+            Transform equipped = standard.GetComponentsInChildren<Transform>(true)
                 .FirstOrDefault(t => t.name == "equiped");
             if (equipped) Instantiate(equipped.gameObject, holder, false).name = "equiped";
 
